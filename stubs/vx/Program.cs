@@ -23,21 +23,24 @@ switch (args[0]) {
     case "unlock":
         // The path follows "--"; a lock fails when it is held already, an unlock when it is not.
         string path = args[2];
-        if (locks.Contains(path) == (args[0] == "lock")) {
-            string state = args[0] == "lock" ? " is locked already." : " is not locked.";
+        bool locking = args[0] == "lock";
+        if (locks.Contains(path) == locking) {
+            string state = locking ? " is locked already." : " is not locked.";
             Console.Error.WriteLine(path + state);
             return 1;
         }
-        File.WriteAllLines(locksFile, args[0] == "lock" ? [.. locks, path] : locks.Where(p => p != path));
+        File.WriteAllLines(locksFile, locking ? [.. locks, path] : locks.Where(p => p != path));
         return 0;
 }
+// Every command but clone runs in the folder's repository.
+string[] repository = ["--git-dir=.vx", "--work-tree=."];
 string[] command = args[0] switch {
     "clone" => ["clone", "--separate-git-dir", Path.Combine(args[2], ".vx"), args[1], args[2]],
-    "branches" => ["--git-dir=.vx", "--work-tree=.", "branch", "--all"],
-    "remote" => ["--git-dir=.vx", "--work-tree=.", "remote", "--verbose"],
+    "branches" => [.. repository, "branch", "--all"],
+    "remote" => [.. repository, "remote", "--verbose"],
     // The current branch goes to origin under its own name and tracks it from then on.
-    "push" => ["--git-dir=.vx", "--work-tree=.", "push", "--set-upstream", "origin", "HEAD"],
-    _ => ["--git-dir=.vx", "--work-tree=.", .. args],
+    "push" => [.. repository, "push", "--set-upstream", "origin", "HEAD"],
+    _ => [.. repository, .. args],
 };
 ProcessStartInfo start = new("git", command) { UseShellExecute = false };
 if (Environment.GetEnvironmentVariable("VX_NO_PROMPT") == "1") {
